@@ -71,7 +71,7 @@ namespace SimpleLPR2
 				string path = Assembly.GetExecutingAssembly().CodeBase;
 				if (path.StartsWith(@"file://"))
 				{
-					path = path.Remove(0, 8);
+					path = new Uri(path).LocalPath;
 				}
 				string root = Path.GetDirectoryName(path);
 				string nativeRoot = Path.Combine(root, "native");
