@@ -9,7 +9,6 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 
 /* Every handle starts with this header: made with one reference, freed when the last is dropped. */
 typedef struct Object

@@ -16,7 +16,6 @@ void SetDllDirectory(const char *lpPathName)
 {
 	/* Nothing to do: a module that dlopen loads finds its own dependencies through the loader's
 	   search path, and the engine stand-in has none beside it. */
-	(void)lpPathName;
 }
 
 intptr_t FreeLibrary(void *hModule)
