@@ -170,7 +170,7 @@ namespace SimpleLPR2
 		/// Field order, types and packing must match the native struct, because out parameters are
 		/// copied from it field by field; one mismatch shifts every later field.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential, Pack = 8)]
+		[StructLayout(LayoutKind.Sequential, Pack = 8, CharSet = CharSet.Unicode)]
 		public struct SIMPLELPR_Element
 		{
 			[MarshalAs(UnmanagedType.R4)]
