@@ -8,7 +8,7 @@ namespace SimpleLPR2
 	/// Wraps one native processor handle. The Shimmy and the engine handle are borrowed from
 	/// SimpleLPRImpl and never released here; only the processor handle is owned.
 	/// </summary>
-	internal sealed class ProcessorImpl : SimpleLPR2.IProcessor
+	internal sealed class ProcessorImpl : IProcessor
 	{
 		private Shimmy _shim;
 		private IntPtr _hEng;
@@ -66,13 +66,13 @@ namespace SimpleLPR2
 
 				cd.confidence = _shim.Candidate_confidence_get(hCurrent);
 				cd.brightBackground = (_shim.Candidate_brightBackground_get(hCurrent) > 0);
-				cd.elements = new List<SimpleLPR2.Element>();
+				cd.elements = new List<Element>();
 				uint numElems = _shim.Candidate_numElements_get(hCurrent);
 				for (uint j = 0; j < numElems; j++)
 				{
 					Shimmy.SIMPLELPR_Element shimElem;
 					_shim.Candidate_element_get(hCurrent, j, out shimElem);
-					SimpleLPR2.Element outElem = new Element();
+					Element outElem = new Element();
 					outElem.glyph = shimElem.glyph;
 					outElem.confidence = shimElem.fConfidence;
 					outElem.bbox = new Rectangle();

@@ -41,7 +41,7 @@ namespace SimpleLPR2
 		void pin<T>(ref T del) where T : class
 		{
 			Type type = typeof(T);
-			IntPtr ptr = SimpleLPR2.Shimmy.GetProcAddress(_hSimpleLPRNative, type.Name);
+			IntPtr ptr = GetProcAddress(_hSimpleLPRNative, type.Name);
 
 			Delegate dptr = Marshal.GetDelegateForFunctionPointer(ptr, type);
 			del = dptr as T;

@@ -150,7 +150,7 @@ namespace SimpleLPR2
 				Shimmy.SIMPLELPR_VersionNumber spr;
 				int rval = _shim.versionNumber_get(_hEng, out spr);
 				check(rval > 0);
-				SimpleLPR2.VersionNumber versionNumber;
+				VersionNumber versionNumber;
 				// uint to int casts wrap in an unchecked context; 4294967295 would become -1.
 				versionNumber.A = (int)spr.A;
 				versionNumber.B = (int)spr.B;
