@@ -43,8 +43,7 @@ namespace SimpleLPR2
 			Type type = typeof(T);
 			IntPtr ptr = GetProcAddress(_hSimpleLPRNative, type.Name);
 
-			Delegate dptr = Marshal.GetDelegateForFunctionPointer(ptr, type);
-			del = dptr as T;
+			del = Marshal.GetDelegateForFunctionPointer(ptr, type) as T;
 		}
 		#endregion
 
@@ -247,8 +246,7 @@ namespace SimpleLPR2
 			IntPtr ptr = _SIMPLELPR_ErrorInfo_description_get(hErrInfo);
 			// PtrToStringUni copies the UTF-16 text into a managed string, so the result stays
 			// valid after the owning handle is released. A zero pointer yields null.
-			string rval = Marshal.PtrToStringUni(ptr);
-			return rval;
+			return Marshal.PtrToStringUni(ptr);
 		}
 		#endregion
 
@@ -258,8 +256,7 @@ namespace SimpleLPR2
 		public string Candidate_text_get(IntPtr hCandidate)
 		{
 			IntPtr ptr = _SIMPLELPR_Candidate_text_get(hCandidate);
-			string rval = Marshal.PtrToStringUni(ptr);
-			return rval;
+			return Marshal.PtrToStringUni(ptr);
 
 		}
 		#endregion
@@ -270,8 +267,7 @@ namespace SimpleLPR2
 		public string Candidate_country_get(IntPtr hCandidate)
 		{
 			IntPtr ptr = _SIMPLELPR_Candidate_country_get(hCandidate);
-			string rval = Marshal.PtrToStringUni(ptr);
-			return rval;
+			return Marshal.PtrToStringUni(ptr);
 
 		}
 		#endregion

@@ -119,12 +119,10 @@ namespace SimpleLPR2
 
 		public IProcessor createProcessor()
 		{
-			IProcessor proc = null;
 			IntPtr hProc = _shim.createProcessor(_hEng);
 			check(hProc != IntPtr.Zero);
 
-			proc = new ProcessorImpl(_shim, _hEng, hProc);
-			return proc;
+			return new ProcessorImpl(_shim, _hEng, hProc);
 		}
 
 		public void set_productKey(string productKeyPath)
